@@ -8,7 +8,7 @@ namespace DC2886AUpdater {
     class Updater : IDisposable {
 
         private const string ClassID = "D7871";
-        private const string URL = "https://software.fabrikam.example/software/version/D7871.txt";
+        private static readonly string URL = Properties.Settings.Default.UpdateURL;
 
         private string remoteClassID;
         private string remoteLocation;

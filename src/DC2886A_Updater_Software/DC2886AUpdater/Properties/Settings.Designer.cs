@@ -36,5 +36,14 @@ namespace DC2886AUpdater.Properties {
                 this["ShowErrorDialog"] = value;
             }
         }
+        
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("https://software.fabrikam.example/software/version/D7871.txt")]
+        public string UpdateURL {
+            get {
+                return ((string)(this["UpdateURL"]));
+            }
+        }
     }
 }
