@@ -3,8 +3,7 @@ using System.Windows.Forms;
 namespace DC2886AUpdater {
     public class ErrorDialog : Form {
 
-        private System.Windows.Forms.FlowLayoutPanel layoutPanel;
-        private System.Windows.Forms.Label messageLabel;
+        private System.Windows.Forms.RichTextBox messageTextBox;
         private System.Windows.Forms.CheckBox noFutureMessagesCheckBox;
         private System.Windows.Forms.Button okButton;
 
@@ -16,8 +15,8 @@ namespace DC2886AUpdater {
         /// The text shown to the user.
         /// </summary>
         public string Message {
-            get { return messageLabel.Text; }
-            set { messageLabel.Text = value; }
+            get { return messageTextBox.Text; }
+            set { messageTextBox.Text = value; }
         }
 
         /// <summary>
@@ -29,46 +28,36 @@ namespace DC2886AUpdater {
         }
 
         private void InitializeComponent() {
-            layoutPanel = new System.Windows.Forms.FlowLayoutPanel();
-            messageLabel = new System.Windows.Forms.Label();
+            messageTextBox = new System.Windows.Forms.RichTextBox();
             noFutureMessagesCheckBox = new System.Windows.Forms.CheckBox();
             okButton = new System.Windows.Forms.Button();
-            layoutPanel.SuspendLayout();
             SuspendLayout();
             // 
-            // layoutPanel
+            // messageTextBox
             // 
-            layoutPanel.AutoSize = true;
-            layoutPanel.AutoSizeMode = System.Windows.Forms.AutoSizeMode.GrowAndShrink;
-            layoutPanel.Controls.Add(messageLabel);
-            layoutPanel.Controls.Add(noFutureMessagesCheckBox);
-            layoutPanel.Controls.Add(okButton);
-            layoutPanel.FlowDirection = System.Windows.Forms.FlowDirection.TopDown;
-            layoutPanel.Location = new System.Drawing.Point(0, 0);
-            layoutPanel.Name = "layoutPanel";
-            layoutPanel.Padding = new System.Windows.Forms.Padding(10);
-            layoutPanel.TabIndex = 0;
-            layoutPanel.WrapContents = false;
-            // 
-            // messageLabel
-            // 
-            messageLabel.AutoSize = true;
-            messageLabel.MaximumSize = new System.Drawing.Size(416, 0);
-            messageLabel.Name = "messageLabel";
-            messageLabel.TabIndex = 0;
-            messageLabel.Text = "label1";
+            messageTextBox.BackColor = System.Drawing.SystemColors.Control;
+            messageTextBox.BorderStyle = System.Windows.Forms.BorderStyle.None;
+            messageTextBox.Location = new System.Drawing.Point(13, 13);
+            messageTextBox.Name = "messageTextBox";
+            messageTextBox.ReadOnly = true;
+            messageTextBox.ScrollBars = System.Windows.Forms.RichTextBoxScrollBars.Vertical;
+            messageTextBox.Size = new System.Drawing.Size(416, 100);
+            messageTextBox.TabIndex = 0;
+            messageTextBox.TabStop = false;
             // 
             // noFutureMessagesCheckBox
             // 
             noFutureMessagesCheckBox.AutoSize = true;
-            noFutureMessagesCheckBox.Margin = new System.Windows.Forms.Padding(3, 15, 3, 3);
+            noFutureMessagesCheckBox.Location = new System.Drawing.Point(16, 123);
             noFutureMessagesCheckBox.Name = "noFutureMessagesCheckBox";
+            noFutureMessagesCheckBox.Size = new System.Drawing.Size(181, 17);
             noFutureMessagesCheckBox.TabIndex = 1;
             noFutureMessagesCheckBox.Text = "Do not show this message again";
             // 
             // okButton
             // 
             okButton.DialogResult = System.Windows.Forms.DialogResult.OK;
+            okButton.Location = new System.Drawing.Point(354, 119);
             okButton.Name = "okButton";
             okButton.Size = new System.Drawing.Size(75, 23);
             okButton.TabIndex = 2;
@@ -79,17 +68,16 @@ namespace DC2886AUpdater {
             AcceptButton = okButton;
             AutoScaleDimensions = new System.Drawing.SizeF(6F, 13F);
             AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
-            AutoSize = true;
-            AutoSizeMode = System.Windows.Forms.AutoSizeMode.GrowAndShrink;
-            Controls.Add(layoutPanel);
+            ClientSize = new System.Drawing.Size(441, 157);
+            Controls.Add(okButton);
+            Controls.Add(noFutureMessagesCheckBox);
+            Controls.Add(messageTextBox);
             FormBorderStyle = System.Windows.Forms.FormBorderStyle.FixedDialog;
             MaximizeBox = false;
             MinimizeBox = false;
             Name = "ErrorDialog";
             StartPosition = System.Windows.Forms.FormStartPosition.CenterScreen;
             Text = "Software Update Error";
-            layoutPanel.ResumeLayout(false);
-            layoutPanel.PerformLayout();
             ResumeLayout(false);
             PerformLayout();
         }
