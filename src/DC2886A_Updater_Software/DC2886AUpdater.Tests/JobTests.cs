@@ -173,7 +173,7 @@ namespace DC2886AUpdater.Tests {
         }
 
         [Fact]
-        public void DownloadThroughProxyThrowsTheDownloadsError() {
+        public void DownloadWithAProxySetThrowsTheDownloadsError() {
             startServer("1.0.0");
             hideErrorDialog();
             program.EnvironmentVariables["http_proxy"] = "http://127.0.0.1:" + port;
