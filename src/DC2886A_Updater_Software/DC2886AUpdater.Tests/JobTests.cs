@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.RegularExpressions;
 using Xunit;
@@ -111,6 +112,36 @@ namespace DC2886AUpdater.Tests {
             return process.ExitCode;
         }
 
+        [DllImport("libX11.so.6")]
+        private static extern IntPtr XOpenDisplay(string name);
+
+        [DllImport("libX11.so.6")]
+        private static extern IntPtr XInternAtom(IntPtr display, string name, bool onlyIfExists);
+
+        [DllImport("libX11.so.6")]
+        private static extern int XSendEvent(IntPtr display, IntPtr window, bool propagate, IntPtr mask, long[] xevent);
+
+        [DllImport("libX11.so.6")]
+        private static extern int XCloseDisplay(IntPtr display);
+
+        // sends the window what a window manager sends when its close button is pressed
+        private void closeWindow(string name) {
+            ProcessStartInfo search = new ProcessStartInfo("xdotool", "search --sync --name \"" + name + "\"");
+            search.UseShellExecute = false;
+            search.RedirectStandardOutput = true;
+            IntPtr window = new IntPtr(long.Parse(Process.Start(search).StandardOutput.ReadLine()));
+            IntPtr display = XOpenDisplay(null);
+            long[] clientMessage = new long[24];
+            clientMessage[0] = 33;
+            clientMessage[3] = display.ToInt64();
+            clientMessage[4] = window.ToInt64();
+            clientMessage[5] = XInternAtom(display, "WM_PROTOCOLS", false).ToInt64();
+            clientMessage[6] = 32;
+            clientMessage[7] = XInternAtom(display, "WM_DELETE_WINDOW", false).ToInt64();
+            XSendEvent(display, window, false, IntPtr.Zero, clientMessage);
+            XCloseDisplay(display);
+        }
+
         private string userConfig() {
             string[] files = Directory.GetFiles(Path.Combine(work, "data"), "user.config", SearchOption.AllDirectories);
             return files.Length == 0 ? null : files[0];
@@ -181,6 +212,20 @@ namespace DC2886AUpdater.Tests {
 
             Assert.Equal(253, run("quiet nostatus"));
             Assert.Equal(2, versionFileRequests());
+
+            // a server that never answers, and the window closed while the download waits for it
+            stopServer();
+            TcpListener silentServer = new TcpListener(IPAddress.Loopback, port);
+            silentServer.Start();
+            Process process = start("nostatus");
+            while (!silentServer.Pending()) {
+                Assert.False(process.HasExited, "the download did not start");
+                System.Threading.Thread.Sleep(100);
+            }
+            closeWindow("Software Updates");
+            Assert.True(process.WaitForExit(60000), "the download window stayed open");
+            silentServer.Stop();
+            Assert.Equal(253, process.ExitCode);
         }
 
         [Fact]

@@ -42,6 +42,8 @@ namespace DC2886AUpdater {
         ) {
             Downloader downloader = new Downloader(url, filename, message, caption);
             downloader.ShowDialog();
+            downloader.timer.Enabled = false;
+            downloader.webClient.CancelAsync();
             if (downloader.error != null) {
                 throw downloader.error;
             }
@@ -53,6 +55,7 @@ namespace DC2886AUpdater {
             messageLabel.Text = message;
             uri = new Uri(url);
             this.filename = filename;
+            error = new WebException("The download was cancelled.", WebExceptionStatus.RequestCanceled);
         }
 
         public bool connectingThroughProxy() {
