@@ -87,7 +87,7 @@ namespace DC2886AUpdater {
         /// software isn't installed).  Otherwise, the function will return normally.
         /// </summary>
         private void getLocalVersion() {
-            string folder;
+            string location;
 
             string regKey = @"Software\Linear Technology\D7871";
             RegistryKey key = Registry.LocalMachine.OpenSubKey(regKey);
@@ -98,14 +98,14 @@ namespace DC2886AUpdater {
                 throw new RegistryKeyNotFoundException(regKey);
             }
 
-            folder = key.GetValue("Location") as string;
+            location = key.GetValue("Location") as string;
 
             FileVersionInfo versionInfo;
             try {
-                versionInfo = FileVersionInfo.GetVersionInfo(folder);
+                versionInfo = FileVersionInfo.GetVersionInfo(location);
             }
             catch {
-                throw new AssemblyVersionFailedException(folder);
+                throw new AssemblyVersionFailedException(location);
             }
 
             localVersion = new Version(
