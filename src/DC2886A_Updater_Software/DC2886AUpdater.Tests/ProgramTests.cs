@@ -14,7 +14,7 @@ namespace DC2886AUpdater.Tests {
     /// Runs DC2886AUpdater.exe as its users do, a child process under mono, against the update-server
     /// stand-in of stubs/, with a registry and user settings of the test's own.
     /// </summary>
-    public class JobTests : IDisposable {
+    public class ProgramTests : IDisposable {
 
         private static readonly string Stubs = Path.GetFullPath(
             Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../../stubs"));
@@ -26,7 +26,7 @@ namespace DC2886AUpdater.Tests {
         private StringBuilder requests = new StringBuilder();
         private ProcessStartInfo program;
 
-        public JobTests() {
+        public ProgramTests() {
             work = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
             Directory.CreateDirectory(Path.Combine(work, "data"));
             exe = Path.Combine(work, "DC2886AUpdater.exe");
